@@ -212,9 +212,9 @@ public class HeroNPC : MonoBehaviour
             case STATE_RUN:
                 Vector3 pos = hero.GetPosition();
                 Vector3 newPos = pos;
-                // The NPC is placed each physics step at the hero's position minus the offset
+                // The NPC is placed each physics step at the hero's position plus the offset
                 // measured in Start, so it keeps its spacing instead of being moved by forces.
-                newPos.x -= deltaX;
+                newPos.x += deltaX;
                 rb.position = newPos;
                 break;
             case STATE_END:

@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// One start of the game the README's way: the example host in a process of its own (so every run
+/// begins as a fresh start), its commands on standard input, separated here by ';'.
+/// </summary>
+public class Play
+{
+    /// <summary>From the menu to the battle with the stored hero, once the fade-in is over.</summary>
+    public const string ToBattle = "frames 40; click OnClickPlay; frames 60; click OnClickSelect; frames 100";
+
+    /// <summary>Command that marks a point in the output: the camera is always there.</summary>
+    public const string Mark = "show Main Camera";
+
+    public readonly string Output;
+    public readonly string PrefsFile;
+
+    public Play(string commands, string account = null, string opponent = null, string prefsFile = null)
+    {
+        PrefsFile = prefsFile ?? Prefs();
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Example.dll"))
+        {
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            UseShellExecute = false,
+        };
+        start.Environment["PLAYERPREFS_FILE"] = PrefsFile;
+        start.Environment["PLAYGAMES_ACCOUNT"] = account ?? "";
+        start.Environment["PLAYGAMES_OPPONENT"] = opponent ?? "";
+        using (Process process = Process.Start(start))
+        {
+            process.StandardInput.Write(string.Join("\n", commands.Split(';').Select(c => c.Trim())) + "\n");
+            process.StandardInput.Close();
+            Output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+        }
+        Assert.DoesNotContain("error:", Output);
+    }
+
+    /// <summary>A new PlayerPrefs file holding the given key=value lines.</summary>
+    public static string Prefs(params string[] lines)
+    {
+        string path = Path.Combine(Path.GetTempPath(), "playerprefs-" + Guid.NewGuid() + ".txt");
+        File.WriteAllLines(path, lines);
+        return path;
+    }
+
+    public Dictionary<string, string> Saved => File.ReadAllLines(PrefsFile).Select(l => l.Split('=')).ToDictionary(p => p[0], p => p[1]);
+
+    /// <summary>The output between the marks: part 0 before the first, and so on.</summary>
+    public Play Part(int index) => new Play(Output.Split(new[] { "show: Main Camera" }, StringSplitOptions.None)[index]);
+
+    private Play(string output) => Output = output;
+
+    public string[] Lines(string prefix) => Output.Split('\n').Where(l => l.StartsWith(prefix)).Select(l => l.TrimEnd()).ToArray();
+
+    /// <summary>The shown objects whose name starts with name.</summary>
+    public string[] Shown(string name) => Lines("show: " + name);
+
+    public int Count(string line) => Lines(line).Length;
+
+    public static float X(string shown) => Coordinates(shown)[0];
+
+    public static float Y(string shown) => Coordinates(shown)[1];
+
+    private static float[] Coordinates(string shown)
+    {
+        Match m = Regex.Match(shown, @"\((-?[\d.]+), (-?[\d.]+), (-?[\d.]+)\)");
+        return new[] { 1, 2 }.Select(i => float.Parse(m.Groups[i].Value, CultureInfo.InvariantCulture)).ToArray();
+    }
+}
