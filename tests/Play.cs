@@ -18,6 +18,14 @@ public class Play
     /// <summary>From the menu to the battle with the stored hero, once the fade-in is over.</summary>
     public const string ToBattle = "frames 40; click OnClickPlay; frames 60; click OnClickSelect; frames 100";
 
+    /// <summary>From the menu to the battle with a seeded level and the chosen hero (a click such as "click OnClickHeroElfM").</summary>
+    public static string Battle(int seed, string chooseHero = "") => $"seed {seed}; frames 40; click OnClickPlay; frames 60; {chooseHero}; click OnClickSelect; frames 100";
+
+    /// <summary>From the menu, signed in, to the waiting screen of a two-player game.</summary>
+    public const string ToWaiting = "frames 40; click OnClickMultiplayer; frames 60; click OnClickSelect";
+
+    public static readonly string[] Enemies = { "BigDemon", "BigZombie", "Chort", "Goblin", "IceZombie", "Imp", "MaskedOrc", "Muddy", "Necromancer", "Ogre", "OrcShaman", "OrcWarrior", "Skeleton", "Swampy", "TinyZombie", "Wogol", "Zombie" };
+
     /// <summary>Command that marks a point in the output: the camera is always there.</summary>
     public const string Mark = "show Main Camera";
 
@@ -67,6 +75,20 @@ public class Play
     public string[] Shown(string name) => Lines("show: " + name);
 
     public int Count(string line) => Lines(line).Length;
+
+    /// <summary>The shown enemies (after "show (Clone)").</summary>
+    public string[] ShownEnemies => Shown("").Where(l => Enemies.Any(e => l.StartsWith("show: " + e + "(Clone)"))).ToArray();
+
+    /// <summary>
+    /// The game-over numbers (after "show Text" and "show WindowLevel"), top row first, each read from
+    /// its digit sprites left to right; the level digits beside the level window are left out.
+    /// </summary>
+    public string[] Numbers()
+    {
+        float levelY = Y(Shown("WindowLevel(Clone)").Last());
+        return Lines("show: Text").Where(l => Regex.IsMatch(l, @"^show: Text\d\(Clone\)") && Y(l) != levelY)
+            .GroupBy(Y).OrderByDescending(g => g.Key).Select(g => string.Concat(g.OrderBy(X).Select(l => l[10]))).ToArray();
+    }
 
     public static float X(string shown) => Coordinates(shown)[0];
 
