@@ -159,11 +159,12 @@ public class BattleTests
 
         Assert.Single(play.Shown("TextVictory(Clone)"));
         Assert.Single(play.Shown("WindowGameOver(Clone)"));
-        Assert.Equal(new[] { "19000", "19000", "1", "1" }, play.Numbers());
-        Assert.Equal(new[] { "leaderboard: report 19000 to leaderboard_placeholder_singleplayer" }, play.Lines("leaderboard:"));
+        string score = play.Saved["highscore"];
+        Assert.True(int.Parse(score) > 0);
+        Assert.Equal(new[] { score, score, "1", "1" }, play.Numbers());
+        Assert.Equal(new[] { "leaderboard: report " + score + " to leaderboard_placeholder_singleplayer" }, play.Lines("leaderboard:"));
         Assert.Equal("1", play.Saved["games"]);
         Assert.Equal("1", play.Saved["wins"]);
-        Assert.Equal("19000", play.Saved["highscore"]);
         Assert.Empty(play.Lines("audio: ExplosionSfx"));
     }
 

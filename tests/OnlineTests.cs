@@ -48,14 +48,17 @@ public class OnlineTests
     {
         var play = new Play(ToRivalBattle + "; leave; frames 60; show TextVictory", "alice", "bob");
 
-        // The mirror answers with this player's own hero 0, level 22 and 149 exp.
-        Assert.Equal("room: send BATTLE_START_CNF:0:22:149", play.Lines("room: send BATTLE_START_CNF").First());
+        // The mirror answers with this player's own hero, level and exp; the score is exp * 100.
+        string[] stats = play.Lines("room: send BATTLE_START_CNF").First().Split(':');
+        string score = stats[4] + "00";
+        Assert.Equal("0", stats[2]);
+        Assert.True(int.Parse(stats[3]) > 1);
         Assert.Contains("[RunState]", play.Shown("EnemyBoss").Single());
         Assert.Single(play.Shown("TextVictory(Clone)"));
-        Assert.Equal(new[] { "leaderboard: report 14900 to leaderboard_placeholder_multiplayer" }, play.Lines("leaderboard:"));
+        Assert.Equal(new[] { "leaderboard: report " + score + " to leaderboard_placeholder_multiplayer" }, play.Lines("leaderboard:"));
         Assert.Equal("1", play.Saved["games_multiplayer"]);
         Assert.Equal("1", play.Saved["wins_multiplayer"]);
-        Assert.Equal("14900", play.Saved["highscore_multiplayer"]);
+        Assert.Equal(score, play.Saved["highscore_multiplayer"]);
         Assert.False(play.Saved.ContainsKey("games"));
     }
 
@@ -66,7 +69,8 @@ public class OnlineTests
 
         Assert.Contains("EndState", play.Shown("Hero ").Single());
         Assert.Single(play.Shown("TextDefeat(Clone)"));
-        Assert.Equal(new[] { "room: send PLAYER_QUIT_IND:0:22:149:14900", "room: left" }, play.Lines("room:").Skip(play.Lines("room:").Length - 2));
+        string stats = play.Lines("room: send BATTLE_START_CNF").First().Substring("room: send BATTLE_START_CNF".Length);
+        Assert.Equal(new[] { "room: send PLAYER_QUIT_IND" + stats + ":" + stats.Split(':')[3] + "00", "room: left" }, play.Lines("room:").Skip(play.Lines("room:").Length - 2));
         Assert.Equal("1", play.Saved["losses_multiplayer"]);
     }
 

@@ -25,13 +25,8 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public int width { get; }
-        public int height { get; }
-
         public Texture2D(int width, int height)
         {
-            this.width = width;
-            this.height = height;
         }
     }
 
@@ -92,8 +87,6 @@ namespace UnityEngine
 
         public void SetBool(string name, bool value) => bools[name] = value;
 
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
-
         public IEnumerable<string> trueBools => bools.Where(b => b.Value).Select(b => b.Key);
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo { normalizedTime = stateTime / (clip?.length ?? 1f) };
@@ -143,8 +136,6 @@ namespace UnityEngine
     {
         /// <summary>The other side's collider.</summary>
         public Collider2D collider { get; internal set; }
-
-        public GameObject gameObject => collider.gameObject;
     }
 
     internal static class Physics
@@ -264,12 +255,6 @@ namespace UnityEngine
         public static void SetInt(string key, int value)
         {
             Values[key] = value.ToString();
-            Save();
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
             Save();
         }
 

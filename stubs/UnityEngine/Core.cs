@@ -184,24 +184,25 @@ namespace UnityEngine
                     localPosition = value;
                     return;
                 }
-                Vector3 s = parentTransform.lossyScale;
-                Vector3 d = value - parentTransform.position;
-                // A parent shrunk to nothing (a hero warping) is taken as unscaled.
-                localPosition = new Vector3(s.x == 0 ? d.x : d.x / s.x, s.y == 0 ? d.y : d.y / s.y, s.z == 0 ? d.z : d.z / s.z);
+                localPosition = Divide(value - parentTransform.position, parentTransform.lossyScale);
             }
         }
 
-        // Setting the parent keeps the world position, as in Unity.
+        // Setting the parent keeps the world position and scale, as in Unity.
         public Transform parent
         {
             get => parentTransform;
             set
             {
-                Vector3 world = position;
+                Vector3 world = position, scale = lossyScale;
                 SetParentKeepLocal(value);
                 position = world;
+                localScale = value == null ? scale : Divide(scale, value.lossyScale);
             }
         }
+
+        // A parent shrunk to nothing (a hero warping) is taken as unscaled.
+        private static Vector3 Divide(Vector3 v, Vector3 s) => new Vector3(s.x == 0 ? v.x : v.x / s.x, s.y == 0 ? v.y : v.y / s.y, s.z == 0 ? v.z : v.z / s.z);
 
         internal void SetParentKeepLocal(Transform value)
         {
