@@ -123,14 +123,14 @@ public class GameManager : MonoBehaviour, RealTimeMultiplayerListener {
     private const int MP_STATE_BATTLE_START_CNF_SENT  = 16;
     private const int MP_STATE_GAME_START             = 24;
 
-    private int mGameStartResendTimer = 0;
-    private float mGameStartResendDelayTimer = 0.0f;
+    private static int mGameStartResendTimer = 0;
+    private static float mGameStartResendDelayTimer = 0.0f;
 
     private const int GAME_START_CMD_RESEND_COUNT   = 30;
     private const float GAME_START_CMD_RESEND_DELAY = 2.0f;  // 2 sec timeout
 
-    private int mBattleStartResendTimer = 0;
-    private float mBattleStartResendDelayTimer = 0.0f;
+    private static int mBattleStartResendTimer = 0;
+    private static float mBattleStartResendDelayTimer = 0.0f;
 
     private const int BATTLE_START_CMD_RESEND_COUNT = 30;
     private const float BATTLE_START_CMD_RESEND_DELAY = 2.0f;  // 2 sec timeout

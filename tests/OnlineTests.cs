@@ -69,9 +69,22 @@ public class OnlineTests
 
         Assert.Contains("EndState", play.Shown("Hero ").Single());
         Assert.Single(play.Shown("TextDefeat(Clone)"));
+        // Confirmed by the mirror, the battle start went out once.
+        Assert.Single(play.Lines("room: send BATTLE_START_CMD"));
         string stats = play.Lines("room: send BATTLE_START_CNF").First().Substring("room: send BATTLE_START_CNF".Length);
         Assert.Equal(new[] { "room: send PLAYER_QUIT_IND" + stats + ":" + stats.Split(':')[3] + "00", "room: left" }, play.Lines("room:").Skip(play.Lines("room:").Length - 2));
         Assert.Equal("1", play.Saved["losses_multiplayer"]);
+    }
+
+    [Fact]
+    public void PlayAfterATwoPlayerBattleRestartsTheHandshakeFromTheWaitingScreen()
+    {
+        var play = new Play(ToRivalBattle + "; frames 400; click OnClickPlay; frames 60; show Screen; frames 400", "alice", "bob");
+
+        Assert.Equal(new[] { "scene: Main", "scene: Battle", "scene: Main", "scene: Battle" }, play.Lines("scene:"));
+        Assert.Equal(new[] { "show: MultiplayerScreen (0.00, 0.00, 0.00)" }, play.Shown("MultiplayerScreen").Concat(play.Shown("TitleScreen")));
+        Assert.Equal(2, play.Count("room: connected with bob"));
+        Assert.Equal(2, play.Count("room: send GAME_START_CMD"));
     }
 
     [Fact]
