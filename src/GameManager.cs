@@ -896,7 +896,7 @@ public class GameManager : MonoBehaviour, RealTimeMultiplayerListener {
 
         if (mGameStartResendTimer != 0)
         {
-            mGameStartResendDelayTimer -= Time.fixedDeltaTime;
+            mGameStartResendDelayTimer -= Time.deltaTime;
             if (mGameStartResendDelayTimer <= 0.0f)
             {
                 SendByteDataMessage(MESSAGES[GAME_START_CMD]);
@@ -915,7 +915,7 @@ public class GameManager : MonoBehaviour, RealTimeMultiplayerListener {
 
         if (mBattleStartResendTimer != 0)
         {
-            mBattleStartResendDelayTimer -= Time.fixedDeltaTime;
+            mBattleStartResendDelayTimer -= Time.deltaTime;
             if (mBattleStartResendDelayTimer <= 0.0f)
             {
                 SendByteDataMessage(MESSAGES[BATTLE_START_CMD]);

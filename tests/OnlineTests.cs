@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -41,7 +42,7 @@ public class OnlineTests
         Assert.Equal(new[] { "show: TitleScreen (0.00, 0.00, 0.00)" }, play.Shown("TitleScreen").Concat(play.Shown("MultiplayerScreen")));
     }
 
-    private const string ToRivalBattle = "seed 28; " + Play.ToWaiting + "; frames 300; tap 270 200; frames 1350; show EnemyBoss";
+    private const string ToRivalBattle = "seed 28; " + Play.ToWaiting + "; frames 300; tap 270 200; frames 950; show EnemyBoss";
 
     [Fact]
     public void TheRivalIsBuiltFromTheOtherPlayersStatsAndItsLeavingEndsTheBattle()
@@ -171,19 +172,25 @@ public class OnlineTests
     {
         GameManager manager = Manager("alice", "bob");
         var output = new StringWriter();
+        var sent = new List<int>();
         TextWriter console = Console.Out;
         Console.SetOut(output);
         try
         {
             manager.SignIn();
             PlayGamesPlatform.Instance.RealTime.CreateQuickGame(1, 1, 0, new SilentOpponent());
-            for (int frame = 0; frame < RealTimeClient.RoomSetupFrames + 100 * 35; frame++)
+            for (int frame = 0; frame < RealTimeClient.RoomSetupFrames + 120 * 32; frame++)
             {
                 if (frame == RealTimeClient.RoomSetupFrames)
                 {
                     manager.SendPlayerReady();
                 }
+                int before = output.ToString().Length;
                 Engine.Frame();
+                if (output.ToString().Substring(before).StartsWith("room: send GAME_START_CMD"))
+                {
+                    sent.Add(frame);
+                }
             }
             PlayGamesPlatform.Instance.RealTime.LeaveRoom();
         }
@@ -192,6 +199,8 @@ public class OnlineTests
             Console.SetOut(console);
         }
 
-        Assert.Equal(30, output.ToString().Split('\n').Count(l => l.StartsWith("room: send GAME_START_CMD")));
+        Assert.Equal(30, sent.Count);
+        // Each frame lasts 1/60 s: 2 s is 120 frames (121 where the float sum falls just short).
+        Assert.All(sent.Zip(sent.Skip(1), (a, b) => b - a), gap => Assert.InRange(gap, 120, 121));
     }
 }
