@@ -205,6 +205,8 @@ public class BattleTests
 
         Assert.Single(back.Shown("Fade"));
         Assert.Equal(new[] { "scene: Main", "scene: Battle", "scene: Main" }, back.Lines("scene:"));
+        // Sign-in is tried on the first load of the menu only.
+        Assert.Single(back.Lines("playgames: sign-in failed"));
         Assert.Equal(new[] { "scene: Main", "scene: Battle", "scene: Battle" }, again.Lines("scene:"));
     }
 }
