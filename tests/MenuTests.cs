@@ -68,7 +68,7 @@ public class MenuTests
     [Fact]
     public void SoundEffectsOffSilencesEveryEffectAndHoldsAfterARestart()
     {
-        var first = new Play("frames 40; click OnClickSoundEffects; " + Play.Mark + "; click OnClickPlay; frames 60; swipe -300; frames 10");
+        var first = new Play("frames 40; click OnClickSoundEffects; " + Play.Mark + "; swipe -300; frames 60; click OnClickPlay; frames 60");
         Assert.Single(first.Part(0).Lines("audio: ButtonSfx"));
         Assert.Empty(first.Part(1).Lines("audio:"));
         Assert.Equal("0", first.Saved["sound_effects"]);
