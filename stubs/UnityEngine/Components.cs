@@ -165,8 +165,7 @@ namespace UnityEngine
                     live.Add((c, body == null, c.bounds));
                 }
             }
-            var touching = new HashSet<(Collider2D, Collider2D)>();
-            var order = new List<(Collider2D, Collider2D)>();
+            var touching = new List<(Collider2D, Collider2D)>();
             for (int i = 0; i < live.Count; i++)
             {
                 for (int j = i + 1; j < live.Count; j++)
@@ -174,17 +173,16 @@ namespace UnityEngine
                     if (!(live[i].isStatic && live[j].isStatic) && live[i].bounds.Overlaps2D(live[j].bounds))
                     {
                         touching.Add((live[i].collider, live[j].collider));
-                        order.Add((live[i].collider, live[j].collider));
                     }
                 }
             }
-            foreach ((Collider2D a, Collider2D b) in order)
+            foreach ((Collider2D a, Collider2D b) in touching)
             {
                 string message = contacts.Contains((a, b)) ? "OnCollisionStay2D" : "OnCollisionEnter2D";
                 Engine.SendCollision(a.gameObject, message, new Collision2D { collider = b });
                 Engine.SendCollision(b.gameObject, message, new Collision2D { collider = a });
             }
-            contacts = touching;
+            contacts = new HashSet<(Collider2D, Collider2D)>(touching);
         }
     }
 
