@@ -15,9 +15,6 @@ using Xunit;
 /// </summary>
 public class Play
 {
-    /// <summary>From the menu to the battle with the stored hero, once the fade-in is over.</summary>
-    public const string ToBattle = "frames 40; click OnClickPlay; frames 60; click OnClickSelect; frames 100";
-
     /// <summary>From the menu to the battle with a seeded level and the chosen hero (a click such as "click OnClickHeroElfM").</summary>
     public static string Battle(int seed, string chooseHero = "") => $"seed {seed}; frames 40; click OnClickPlay; frames 60; {chooseHero}; click OnClickSelect; frames 100";
 

@@ -238,13 +238,13 @@ namespace UnityEngine
         private static List<(int frame, Action action)> later = new List<(int, Action)>();
         private static double fixedTimeDue;
         private static string sceneToLoad;
+        private static int frameCount;
 
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static string sceneName = "";
         internal static bool makingAsset;
         internal static Camera mainCamera;
 
-        public static int frameCount { get; private set; }
 
         public static void RegisterScene(string name, Action build) => builders[name] = build;
 
