@@ -67,11 +67,11 @@ public class Enemy : MonoBehaviour
                 // Each fragment covers an equal slice of the texture rect, for example a 64 pixel
                 // wide sprite with 8 fragments gives 8 pixel columns.
                 var rect = new Rect(
-                    spriteGameObject.textureRect.width / numberOfParticles * x,
-                    spriteGameObject.textureRect.height / numberOfParticles * y,
+                    spriteGameObject.textureRect.x + spriteGameObject.textureRect.width / numberOfParticles * x,
+                    spriteGameObject.textureRect.y + spriteGameObject.textureRect.height / numberOfParticles * y,
                     spriteGameObject.textureRect.width / numberOfParticles, 
                     spriteGameObject.textureRect.height / numberOfParticles);
-                spritesParticle[x + y * numberOfParticles] = Sprite.Create(spriteGameObject.texture, rect, spriteGameObject.pivot);
+                spritesParticle[x + y * numberOfParticles] = Sprite.Create(spriteGameObject.texture, rect, new Vector2(spriteGameObject.pivot.x / spriteGameObject.textureRect.width, spriteGameObject.pivot.y / spriteGameObject.textureRect.height));
                 
                 particles[x + y * numberOfParticles] = new GameObject();
                 var particle = particles[x + y * numberOfParticles];
@@ -114,7 +114,10 @@ public class Enemy : MonoBehaviour
                     var pos = particles[i].GetComponent<Rigidbody2D>().position;
                     var min = Camera.main.ViewportToWorldPoint(new Vector3(0.0f, 0.0f, 0.0f));
                     if (pos.y < min.y)
+                    {
+                        Destroy(particles[i].GetComponent<SpriteRenderer>().sprite);
                         Destroy(particles[i]);
+                    }
                 }
                 else
                 {

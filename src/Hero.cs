@@ -139,8 +139,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
             float x = v.x;
             for (int i = 0; i < numberOfParticles; i++)
             {
-                Rect rect = new Rect(s.textureRect.width / numberOfParticles * i, s.textureRect.height / numberOfParticles * j, s.textureRect.width / numberOfParticles, s.textureRect.height / numberOfParticles);
-                sprites[i + (j * numberOfParticles)] = Sprite.Create(s.texture, rect, s.pivot);
+                Rect rect = new Rect(s.textureRect.x + s.textureRect.width / numberOfParticles * i, s.textureRect.y + s.textureRect.height / numberOfParticles * j, s.textureRect.width / numberOfParticles, s.textureRect.height / numberOfParticles);
+                sprites[i + (j * numberOfParticles)] = Sprite.Create(s.texture, rect, new Vector2(s.pivot.x / s.textureRect.width, s.pivot.y / s.textureRect.height));
                 particles[i + (j * numberOfParticles)] = new GameObject();
                 particles[i + (j * numberOfParticles)].AddComponent<SpriteRenderer>().sprite = sprites[i + (j * numberOfParticles)];
                 particles[i + (j * numberOfParticles)].transform.localScale = new Vector3(3, 3, 1);
@@ -178,6 +178,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 s = Camera.main.ViewportToWorldPoint(new Vector3(0, 0, 0));
                     if (v.y < s.y)
                     {
+                        Destroy(particles[i].GetComponent<SpriteRenderer>().sprite);
                         Destroy(particles[i]);
                     }
                 }

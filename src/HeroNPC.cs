@@ -46,6 +46,7 @@ public class HeroNPC : MonoBehaviour
                     // Check for particles which reach the bottom of the screen
                     if (pos.y < v.y)
                     {
+                        Destroy(particles[i].GetComponent<SpriteRenderer>().sprite);
                         Destroy(particles[i]);
                     }
                 }
@@ -92,13 +93,13 @@ public class HeroNPC : MonoBehaviour
             for (int i = 0; i < numberOfParticles; i++)
             {
                 Rect r = new Rect(
-                    sp.textureRect.width / numberOfParticles * i,
-                    sp.textureRect.height / numberOfParticles * j,
+                    sp.textureRect.x + sp.textureRect.width / numberOfParticles * i,
+                    sp.textureRect.y + sp.textureRect.height / numberOfParticles * j,
                     sp.textureRect.width / numberOfParticles,
                     sp.textureRect.height / numberOfParticles);
 
                 // Create a sprite
-                ps[i + j * numberOfParticles] = Sprite.Create(sp.texture, r, sp.pivot);
+                ps[i + j * numberOfParticles] = Sprite.Create(sp.texture, r, new Vector2(sp.pivot.x / sp.textureRect.width, sp.pivot.y / sp.textureRect.height));
 
                 // Create a particle
                 particles[i + j * numberOfParticles] = new GameObject();

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 /// <summary>The battle scene "Battle": jobs 5 and 11 to 17. Seeds and taps pick a level and a path.</summary>
@@ -194,6 +197,55 @@ public class BattleTests
         Assert.Equal(64, on.Shown("New Game Object").Length);
         Assert.Empty(off.Shown("New Game Object"));
         Assert.Equal("0", off.Saved["particle_effects"]);
+
+        // Enemies, the hero, the boss and the companions each shatter into pieces of their own frame.
+        Assert.Equal(new[] { "Enemy", "Hero" }, ShatteredFromASheet(4, 270, 1600));
+        Assert.Contains("EnemyBoss", ShatteredFromASheet(11, 60, 1600));
+        Assert.Contains("HeroNPC", ShatteredFromASheet(6, 160, 200));
+    }
+
+    /// <summary>
+    /// Plays a battle in this process with every character drawn from the right half of a sheet of
+    /// its own, checks that each piece of a death is cut from that half and drawn over its own
+    /// body, and returns the kinds of character that shattered.
+    /// </summary>
+    private static string[] ShatteredFromASheet(int seed, int tapX, int frames)
+    {
+        System.Environment.SetEnvironmentVariable("PLAYERPREFS_FILE", Play.Prefs());
+        System.Environment.SetEnvironmentVariable("PLAYGAMES_ACCOUNT", null);
+        TextWriter console = System.Console.Out;
+        System.Console.SetOut(TextWriter.Null);
+        System.Console.SetIn(new StringReader(Play.Battle(seed).Replace("; ", "\n")));
+        var sheets = new Dictionary<Texture2D, string>();
+        var shattered = new SortedSet<string>();
+        try
+        {
+            Program.Main();
+            Hero hero = GameObject.Find("Hero").GetComponent<Hero>();
+            IEnumerable<GameObject> companions = typeof(Hero).GetFields().Select(f => f.GetValue(hero)).OfType<GameObject>().Where(o => o.GetComponent<HeroNPC>());
+            foreach (GameObject character in Engine.Objects.Where(o => o.GetComponent<Enemy>() || o.GetComponent<EnemyBoss>() || o.GetComponent<Hero>()).Concat(companions))
+            {
+                var sheet = new Texture2D(32, 16);
+                sheets[sheet] = character.GetComponent<MonoBehaviour>().GetType().Name;
+                character.GetComponent<SpriteRenderer>().sprite = Sprite.Create(sheet, new Rect(16, 0, 16, 16), new Vector2(0.5f, 0.5f), 50f);
+            }
+            Engine.Tap(tapX, 200);
+            for (int frame = 0; frame < frames; frame++)
+            {
+                Engine.Frame();
+                foreach (SpriteRenderer piece in Engine.Objects.Where(o => o.name == "New Game Object").Select(o => o.GetComponent<SpriteRenderer>()))
+                {
+                    Assert.InRange(piece.sprite.textureRect.x, 16, 30);
+                    Assert.InRange(((Vector2)piece.bounds.center - piece.GetComponent<Rigidbody2D>().position).magnitude, 0, 0.01f);
+                    shattered.Add(sheets[piece.sprite.texture]);
+                }
+            }
+        }
+        finally
+        {
+            System.Console.SetOut(console);
+        }
+        return shattered.ToArray();
     }
 
     [Fact]

@@ -38,7 +38,8 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(textureRect.width / pixelsPerUnit, textureRect.height / pixelsPerUnit, 0));
+        // In the sprite's own units: the middle of its rect, measured from the pivot.
+        public Bounds bounds => new Bounds(new Vector3(textureRect.width / 2 - pivot.x, textureRect.height / 2 - pivot.y, 0) / pixelsPerUnit, new Vector3(textureRect.width / pixelsPerUnit, textureRect.height / pixelsPerUnit, 0));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
         {
@@ -55,9 +56,9 @@ namespace UnityEngine
         {
             get
             {
-                Vector3 size = sprite == null ? Vector3.zero : sprite.bounds.size;
+                Bounds local = sprite == null ? new Bounds(Vector3.zero, Vector3.zero) : sprite.bounds;
                 Vector3 scale = transform.lossyScale;
-                return new Bounds(transform.position, new Vector3(size.x * Math.Abs(scale.x), size.y * Math.Abs(scale.y), 0));
+                return new Bounds(transform.position + Vector3.Scale(local.center, scale), new Vector3(local.size.x * Math.Abs(scale.x), local.size.y * Math.Abs(scale.y), 0));
             }
         }
     }
