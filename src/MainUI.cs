@@ -523,6 +523,7 @@ public class MainUI : MonoBehaviour, GameManager.GameSetupListener
             TabView.transform.position = p;
             TabView.SetActive(false);
             MultiplayerScreen.SetActive(true);
+            state = STATE_MULTIPLAYER_SCREEN;
 
             // The restart flag is cleared first so the next load of this scene shows the title
             // normally.

@@ -31,6 +31,11 @@ public class OnlineTests
         Assert.Equal(new[] { "room: left" }, play.Lines("room:"));
         Assert.Equal(new[] { "show: TitleScreen (0.00, 0.00, 0.00)" }, play.Shown("TitleScreen").Concat(play.Shown("MultiplayerScreen")));
         Assert.Empty(play.Lines("scene: Battle"));
+
+        // The waiting screen of a game that Play restarts takes the confirmed cancel the same way.
+        var restart = new Play(ToRivalBattle + "; frames 400; click OnClickPlay; frames 60; click OnClickCancel; frames 60; show Screen", "alice", "bob");
+
+        Assert.Equal(new[] { "show: TitleScreen (0.00, 0.00, 0.00)" }, restart.Shown("TitleScreen").Concat(restart.Shown("MultiplayerScreen")));
     }
 
     [Fact]
