@@ -169,9 +169,9 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 				} else {
 					// Random.Range with ints excludes its maximum, so this draws 0 to 9 and values
 					// under 8 pick the plain tile, about 80% of tiles.
-					int floorTile = Random.Range(HERO_KNIGHT_MALE, ENEMY_ORC_SHAMAN);
+					int floorTile = Random.Range(0, 10);
 					// Draws 0 to 2, one per decorated floor variant.
-					int floorTileType = Random.Range(HERO_KNIGHT_MALE, 3);
+					int floorTileType = Random.Range(0, 3);
 					if (floorTile < 8) {
 						tilemap[tilemapX + tilemapY * tilemapWidth] = Instantiate(FloorTile, position, Quaternion.identity);
 					} else {
@@ -192,7 +192,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 
 	public void CreateOverlaymap() {
 		// Draws 0 to 3, one per banner colour, used for both banners so they match.
-		int wallBottomBanner = Random.Range(HERO_KNIGHT_MALE, 4);
+		int wallBottomBanner = Random.Range(0, 4);
 
 		const int DOORS_LENGTH = 6;
 		// Splits the wall width left of the doors. With tilemapWidth 19, the left part is (19 - 5
@@ -319,20 +319,20 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		Instantiate(Carpet, position, Quaternion.identity);
 
 		// Draws 0 or 1: 1 gives an empty chest and 0 a full one.
-		int chestPosition = Random.Range(HERO_KNIGHT_MALE, 2);
-		int chestLineTilemapX = Random.Range(HERO_KNIGHT_MALE, 2);
+		int chestType = Random.Range(0, 2);
+		int chestLineTilemapX = Random.Range(0, 2);
 		if (chestLineTilemapX == 0) {
 			chestLineTilemapX = tilemapWidth - 1;
 		} else {
 			chestLineTilemapX = 2;
 		}
 		// Draws 4 to 15, the number of rows below the top edge where the chest sits.
-		int chestLineTilemapY = Random.Range(4, ENEMY_BIG_DEMON);
+		int chestLineTilemapY = Random.Range(4, 16);
 		position = tilemapTopRight;
 		position.x -= tileSize.x * chestLineTilemapX;
 		position.y -= tileSize.y * chestLineTilemapY;
 		position.z = Z_LAYER_ITEMS;
-		if (chestPosition == 1) {
+		if (chestType == 1) {
 			Instantiate(ChestEmpty, position, Quaternion.identity);
 		} else {
 			Instantiate(ChestFull, position, Quaternion.identity);
@@ -430,21 +430,21 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 	private void CreateEnemies() {
 		// Each flag is true with 5 in 10 odds. Each true flag swaps one enemy type for another
 		// across all waves, so a level varies its roster.
-		bool replaceOrcShaman = Random.Range(HERO_KNIGHT_MALE, ENEMY_ORC_SHAMAN) < 5 ? true : false;
-		bool replaceMaskedOrc = Random.Range(HERO_KNIGHT_MALE, ENEMY_ORC_SHAMAN) < 5 ? true : false;
-		bool replaceMuddy = Random.Range(HERO_KNIGHT_MALE, ENEMY_ORC_SHAMAN) < 5 ? true : false;
+		bool replaceSwampy = Random.Range(0, 10) < 5;
+		bool replaceZombie = Random.Range(0, 10) < 5;
+		bool replaceOrcWarrior = Random.Range(0, 10) < 5;
 		// A copy is made so the readonly ENEMY_TYPES table stays unchanged between levels.
 		enemyTypes = new int[ENEMY_TYPES.GetLength(0), ENEMY_TYPES.GetLength(1)];
 		for (int i = 0; i < ENEMY_TYPES.GetLength(0); i++) {
 			for (int j = 0; j < ENEMY_TYPES.GetLength(1); j++) {
 				enemyTypes[i, j] = ENEMY_TYPES[i, j];
-				if (replaceOrcShaman && enemyTypes[i, j] == ENEMY_SWAMPY) {
+				if (replaceSwampy && enemyTypes[i, j] == ENEMY_SWAMPY) {
 					enemyTypes[i, j] = ENEMY_MUDDY;
 				}
-				if (replaceMaskedOrc && enemyTypes[i, j] == ENEMY_ZOMBIE) {
+				if (replaceZombie && enemyTypes[i, j] == ENEMY_ZOMBIE) {
 					enemyTypes[i, j] = ENEMY_ICE_ZOMBIE;
 				}
-				if (replaceMuddy && enemyTypes[i, j] == ENEMY_ORC_WARRIOR) {
+				if (replaceOrcWarrior && enemyTypes[i, j] == ENEMY_ORC_WARRIOR) {
 					enemyTypes[i, j] = ENEMY_MASKED_ORC;
 				}
 			}
@@ -486,8 +486,8 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		enemyBoss.name = "EnemyBoss";
 		EnemyBoss enemy = enemyBoss.GetComponent<EnemyBoss>();
 		// The int range gives a level from 5 to 14. The experience draw below gives 10 to 49.
-		enemy.SetLevel(Random.Range(ENEMY_TINY_ZOMBIE + 5, ENEMY_OGRE));
-		enemy.SetExp(Random.Range(ENEMY_ORC_SHAMAN, 50));
+		enemy.SetLevel(Random.Range(5, 15));
+		enemy.SetExp(Random.Range(10, 50));
 	}
 
 	private void CreateEnemyHero() {
@@ -495,10 +495,8 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		position.x = 0f;
 		position.y += screenHeight + tileSize.y * 2;
 		position.z = Z_LAYER_ENEMIES;
-		// HERO_KNIGHT_BLACK equals HERO_KNIGHT_MALE (0), so this case handles the male knight
-		// index.
 		switch (gameManager.GetHeroEvil()) {
-			case HERO_KNIGHT_BLACK:
+			case HERO_KNIGHT_MALE:
 				enemyBoss = Instantiate(KnightMaleEvil, position, Quaternion.identity);
 				break;
 			case HERO_KNIGHT_FEMALE:
@@ -655,9 +653,8 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 	private int CreateNumbers(int index, int value, Vector3 position, float deltaX) {
 		do {
 			index--;
-			// ENEMY_ORC_SHAMAN is 10, so this splits the value into decimal digits, lowest digit
-			// first.
-			switch (value % ENEMY_ORC_SHAMAN) {
+			// Splits the value into decimal digits, lowest digit first.
+			switch (value % 10) {
 				case 0:
 					gameOverWindowNumbers[index] = Instantiate(Text0, position, Quaternion.identity);
 					break;
@@ -692,7 +689,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 					break;
 			}
 			position.x -= gameOverWindowNumbers[index].GetComponent<SpriteRenderer>().bounds.size.x + deltaX;
-			value /= ENEMY_ORC_SHAMAN;
+			value /= 10;
 		} while (value != 0);
 
 		return index;
@@ -706,7 +703,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 	private int GetNumberOfDigits(int value) {
 		int numberOfDigits = 0;
 		do {
-			value /= ENEMY_ORC_SHAMAN;
+			value /= 10;
 			numberOfDigits++;
 		} while (value != 0);
 
@@ -895,7 +892,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		position.z = Z_LAYER_GAME_OVER_TEXTS;
 		// A one-digit level is shifted left by half a digit width so it sits where a two-digit
 		// level would be centred.
-		if (heroLevel < ENEMY_ORC_SHAMAN) {
+		if (heroLevel < 10) {
 			position.x -= Text4.GetComponent<SpriteRenderer>().bounds.size.x / 2.0f;
 		}
 		// The old digit's y is reused because Update scrolls the digits with the camera, and
@@ -909,48 +906,48 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		}
 		// Only the ones digit (level % 10) and tens digit (level / 10) are drawn, so levels from 0
 		// to 99 display fully.
-		if (heroLevel % ENEMY_ORC_SHAMAN == 0) {
+		if (heroLevel % 10 == 0) {
 			textStatsLevel1stDigit = Instantiate(Text0, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 1) {
+		} else if (heroLevel % 10 == 1) {
 			textStatsLevel1stDigit = Instantiate(Text1, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 2) {
+		} else if (heroLevel % 10 == 2) {
 			textStatsLevel1stDigit = Instantiate(Text2, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 3) {
+		} else if (heroLevel % 10 == 3) {
 			textStatsLevel1stDigit = Instantiate(Text3, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 4) {
+		} else if (heroLevel % 10 == 4) {
 			textStatsLevel1stDigit = Instantiate(Text4, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 5) {
+		} else if (heroLevel % 10 == 5) {
 			textStatsLevel1stDigit = Instantiate(Text5, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 6) {
+		} else if (heroLevel % 10 == 6) {
 			textStatsLevel1stDigit = Instantiate(Text6, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 7) {
+		} else if (heroLevel % 10 == 7) {
 			textStatsLevel1stDigit = Instantiate(Text7, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 8) {
+		} else if (heroLevel % 10 == 8) {
 			textStatsLevel1stDigit = Instantiate(Text8, position, Quaternion.identity);
-		} else if (heroLevel % ENEMY_ORC_SHAMAN == 9) {
+		} else if (heroLevel % 10 == 9) {
 			textStatsLevel1stDigit = Instantiate(Text9, position, Quaternion.identity);
 		}
-		if (heroLevel >= ENEMY_ORC_SHAMAN) {
+		if (heroLevel >= 10) {
 			position.x -= Text0.GetComponent<SpriteRenderer>().bounds.size.x;
-			if (heroLevel / ENEMY_ORC_SHAMAN == 0) {
+			if (heroLevel / 10 == 0) {
 				textStatsLevel2ndDigit = Instantiate(Text0, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 1) {
+			} else if (heroLevel / 10 == 1) {
 				textStatsLevel2ndDigit = Instantiate(Text1, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 2) {
+			} else if (heroLevel / 10 == 2) {
 				textStatsLevel2ndDigit = Instantiate(Text2, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 3) {
+			} else if (heroLevel / 10 == 3) {
 				textStatsLevel2ndDigit = Instantiate(Text3, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 4) {
+			} else if (heroLevel / 10 == 4) {
 				textStatsLevel2ndDigit = Instantiate(Text4, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 5) {
+			} else if (heroLevel / 10 == 5) {
 				textStatsLevel2ndDigit = Instantiate(Text5, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 6) {
+			} else if (heroLevel / 10 == 6) {
 				textStatsLevel2ndDigit = Instantiate(Text6, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 7) {
+			} else if (heroLevel / 10 == 7) {
 				textStatsLevel2ndDigit = Instantiate(Text7, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 8) {
+			} else if (heroLevel / 10 == 8) {
 				textStatsLevel2ndDigit = Instantiate(Text8, position, Quaternion.identity);
-			} else if (heroLevel / ENEMY_ORC_SHAMAN == 9) {
+			} else if (heroLevel / 10 == 9) {
 				textStatsLevel2ndDigit = Instantiate(Text9, position, Quaternion.identity);
 			}
 		}
