@@ -65,12 +65,12 @@ public class Fireball : MonoBehaviour
                 radius = Mathf.MoveTowards(radius, FIREBALL_RADIUS ,2*Time.deltaTime);
             
                 // Sin for x and cos for y puts angle zero straight above the parent.
-                Vector2 resultVector = (Vector3)(new Vector3(Mathf.Sin(angle),Mathf.Cos(angle)) * radius);
+                Vector2 resultVector = new Vector3(Mathf.Sin(angle),Mathf.Cos(angle)) * radius;
             
                 // Orbiting needs a parent with a Rigidbody2D; the orbit centre follows its
                 // position each step.
-                GameObject gameObject = transform.parent.gameObject;
-                var parentPosRb = gameObject.GetComponent<Rigidbody2D>();
+                GameObject parent = transform.parent.gameObject;
+                var parentPosRb = parent.GetComponent<Rigidbody2D>();
                 rb.position = parentPosRb.position + resultVector;
             }
 
@@ -101,8 +101,8 @@ public class Fireball : MonoBehaviour
             {
                 soundManager.PlayHitSfx();
                 
-                GameObject gameObject = transform.parent.gameObject;
-                var hero = gameObject.GetComponent<Hero>();
+                GameObject parent = transform.parent.gameObject;
+                var hero = parent.GetComponent<Hero>();
                 var enemy = collision.collider.gameObject.GetComponent<Enemy>();
                 // Experience goes only to a Hero parent, so fireballs parented elsewhere still
                 // defeat enemies without rewarding anyone.

@@ -86,7 +86,7 @@ public class GameManager : MonoBehaviour, RealTimeMultiplayerListener {
     // Ads
 
     private static BannerView bannerView = null;
-    private static float mAdTimer = 600.0f;
+    private static float mAdTimer = AD_TIMEOUT_MAX;
 
     private const float AD_TIMEOUT_MAX = 600.0f;
 
@@ -190,7 +190,7 @@ public class GameManager : MonoBehaviour, RealTimeMultiplayerListener {
 
             uint minOpponents = 1;
             uint maxOpponents = 1;
-            uint variation = (uint)0; // game type 0
+            uint variation = 0; // game type 0
 
             PlayGamesPlatform.Instance.RealTime.CreateQuickGame(minOpponents, maxOpponents, variation, this);
         }

@@ -465,8 +465,6 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
         {
             if (isMoveToStartPosition)
             {
-                Vector2 direction = new Vector2(startPosition.x - rb.transform.position.x, 0).normalized;
-                direction.y = 0;
                 if (startPosition.x > rb.transform.position.x)
                 {
                     rb.velocity = new Vector2(1, 0);
@@ -632,8 +630,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x -= size.x * 1.2f;
-                    GameObject GameObject = Instantiate(ElfFemale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(ElfFemale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
@@ -642,8 +640,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x -= size.x * 1.2f;
-                    GameObject GameObject = Instantiate(ElfMale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(ElfMale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
@@ -652,8 +650,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x -= size.x * 1.2f;
-                    GameObject GameObject = Instantiate(WizardMale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(WizardMale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
@@ -662,8 +660,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x -= size.x * 1.2f;
-                    GameObject GameObject = Instantiate(WizardFemale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(WizardFemale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
@@ -672,8 +670,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x += size.x * 1.2f;
-                    GameObject GameObject = Instantiate(WizardMale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(WizardMale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
@@ -682,8 +680,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x += size.x * 1.2f;
-                    GameObject GameObject = Instantiate(WizardFemale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(WizardFemale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
@@ -692,8 +690,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x += size.x * 1.2f;
-                    GameObject GameObject = Instantiate(KnightMale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(KnightMale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
@@ -702,8 +700,8 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
                     position.x += size.x * 1.2f;
-                    GameObject GameObject = Instantiate(KnightFemale, position, Quaternion.identity);
-                    HeroNPC npc = GameObject.GetComponent<HeroNPC>();
+                    GameObject npcObject = Instantiate(KnightFemale, position, Quaternion.identity);
+                    HeroNPC npc = npcObject.GetComponent<HeroNPC>();
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }

@@ -38,7 +38,7 @@ public class HeroNPC : MonoBehaviour
                 // rather than read.
                 if (particles[i])
                 {
-                    Vector3 pos = (Vector3)particles[i].GetComponent<Rigidbody2D>().position;
+                    Vector3 pos = particles[i].GetComponent<Rigidbody2D>().position;
                     // Viewport (0,0) is the bottom-left corner of the main camera, so a fragment
                     // is removed once it falls below the screen.
                     Vector3 v = Camera.main.ViewportToWorldPoint(new Vector3(0, 0));
@@ -77,7 +77,7 @@ public class HeroNPC : MonoBehaviour
         Sprite sp = sr.sprite;
 
         // Get reference to gameObject position
-        Vector3 pos = (Vector3)gameObject.GetComponent<Rigidbody2D>().position;
+        Vector3 pos = gameObject.GetComponent<Rigidbody2D>().position;
 
         // Add hero's size
         Vector3 size = sr.bounds.size;

@@ -198,8 +198,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 		// Splits the wall width left of the doors. With tilemapWidth 19, the left part is (19 - 5
 		// - 6) / 2 = 4 and the right part is 19 - 6 - 5 - 4 = 4. An odd remainder goes to the
 		// right.
-		int wallDoorCenterPosition = (tilemapWidth - 5 - DOORS_LENGTH) / 2;
-		int wallDoorWidthLeft = wallDoorCenterPosition;
+		int wallDoorWidthLeft = (tilemapWidth - 5 - DOORS_LENGTH) / 2;
 		int wallDoorWidthRight = (tilemapWidth - DOORS_LENGTH - 5) - wallDoorWidthLeft;
 		Vector3 position = tilemapTopRight;
 		position.x -= tileSize.x * tilemapWidth;
@@ -359,8 +358,7 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 	}
 
 	private int GetEnemyType(int waveNumber) {
-		int enemyType = enemyTypes[waveNumber, Random.Range(0, enemyTypes.GetLength(1))];
-		return enemyType;
+		return enemyTypes[waveNumber, Random.Range(0, enemyTypes.GetLength(1))];
 	}
 
 	private void CreateEnemy(int index, Vector3 position, int enemyType, int enemyLevel, int enemyExp) {

@@ -116,7 +116,7 @@ public class MainUI : MonoBehaviour, GameManager.GameSetupListener
         firstPosition.y += (height - rows * tileSize.y) / 2;
         firstPosition.y += tileSize.y / 2;
         // Small positive z puts the tiles just behind anything at z 0.
-        firstPosition.z = 0.0003f;
+        firstPosition.z = LevelManager.Z_LAYER_FLOOR;
 
         Vector3 lastPosition = firstPosition;
         lastPosition.x = firstPosition.x + cols * tileSize.x;
@@ -156,8 +156,7 @@ public class MainUI : MonoBehaviour, GameManager.GameSetupListener
         p.x -= speed * Time.deltaTime;
         p = Vector3.Lerp(startPosition, p, speed * Time.deltaTime);
         // Positive because p was shifted to the left of startPosition.
-        float delta = startPosition.x - p.x;
-        return delta;
+        return startPosition.x - p.x;
     }
 
     /// <summary>
