@@ -322,12 +322,12 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
         }
         startPosition = position;
         isMoveToStartPosition = true;
-        if (type == 0 || type == 1)
+        if (type == LevelManager.HERO_KNIGHT_MALE || type == LevelManager.HERO_KNIGHT_FEMALE)
         {
             movement = new Vector2(0, 1);
             movementType = MOVEMENT_STRAIGHT;
         }
-        else if (type == 2 || type == 3)
+        else if (type == LevelManager.HERO_ELF_MALE || type == LevelManager.HERO_ELF_FEMALE)
         {
             if (position.x < 0)
             {
@@ -341,7 +341,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
             movementTimer = movementTimerMax;
             movementType = MOVEMENT_ZIGZAG;
         }
-        else if (type == 4 || type == 5)
+        else if (type == LevelManager.HERO_WIZARD_MALE || type == LevelManager.HERO_WIZARD_FEMALE)
         {
             if (position.x < 0)
             {
@@ -625,7 +625,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                 // widths to the left and another 1.2 widths to the right. Both are parented to the
                 // hero.
                 Vector3 v = rb.position;
-                if (type == 1 || type == 5)
+                if (type == LevelManager.HERO_KNIGHT_FEMALE || type == LevelManager.HERO_WIZARD_FEMALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -635,7 +635,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
-                else if (type == 0 || type == 4)
+                else if (type == LevelManager.HERO_KNIGHT_MALE || type == LevelManager.HERO_WIZARD_MALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -645,7 +645,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
-                else if (type == 2)
+                else if (type == LevelManager.HERO_ELF_MALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -655,7 +655,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
-                else if (type == 3)
+                else if (type == LevelManager.HERO_ELF_FEMALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -665,7 +665,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero1 = npc;
                 }
-                if (type == 0)
+                if (type == LevelManager.HERO_KNIGHT_MALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -675,7 +675,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
-                else if (type == 1)
+                else if (type == LevelManager.HERO_KNIGHT_FEMALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -685,7 +685,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
-                else if (type == 2 || type == 4)
+                else if (type == LevelManager.HERO_ELF_MALE || type == LevelManager.HERO_WIZARD_MALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;
@@ -695,7 +695,7 @@ public class Hero : MonoBehaviour, GameManager.GamePlayerListener {
                     npc.transform.parent = gameObject.transform;
                     npcHero2 = npc;
                 }
-                else if (type == 3 || type == 5)
+                else if (type == LevelManager.HERO_ELF_FEMALE || type == LevelManager.HERO_WIZARD_FEMALE)
                 {
                     Vector3 size = GetComponent<SpriteRenderer>().bounds.size;
                     Vector3 position = v;

@@ -237,27 +237,27 @@ public class MainUI : MonoBehaviour, GameManager.GameSetupListener
     }
     public void OnClickHeroElfF()
     {
-        OnClickHeroButton(3);
+        OnClickHeroButton(LevelManager.HERO_ELF_FEMALE);
     }
     public void OnClickHeroElfM()
     {
-        OnClickHeroButton(2);
+        OnClickHeroButton(LevelManager.HERO_ELF_MALE);
     }
     public void OnClickHeroKnightF()
     {
-        OnClickHeroButton(1);
+        OnClickHeroButton(LevelManager.HERO_KNIGHT_FEMALE);
     }
     public void OnClickHeroKnightM()
     {
-        OnClickHeroButton(0);
+        OnClickHeroButton(LevelManager.HERO_KNIGHT_MALE);
     }
     public void OnClickHeroWizardF()
     {
-        OnClickHeroButton(5);
+        OnClickHeroButton(LevelManager.HERO_WIZARD_FEMALE);
     }
     public void OnClickHeroWizardM()
     {
-        OnClickHeroButton(4);
+        OnClickHeroButton(LevelManager.HERO_WIZARD_MALE);
     }
     // Button
     public void OnClickLeaderboardSingleplayer()
@@ -406,22 +406,22 @@ public class MainUI : MonoBehaviour, GameManager.GameSetupListener
         UnselectHero(HeroSelectionHero6);
         switch (hero)
         {
-            case 0:
+            case LevelManager.HERO_KNIGHT_MALE:
                 SelectHero(HeroSelectionHero1);
                 break;
-            case 2:
+            case LevelManager.HERO_ELF_MALE:
                 SelectHero(HeroSelectionHero2);
                 break;
-            case 4:
+            case LevelManager.HERO_WIZARD_MALE:
                 SelectHero(HeroSelectionHero3);
                 break;
-            case 1:
+            case LevelManager.HERO_KNIGHT_FEMALE:
                 SelectHero(HeroSelectionHero4);
                 break;
-            case 3:
+            case LevelManager.HERO_ELF_FEMALE:
                 SelectHero(HeroSelectionHero5);
                 break;
-            case 5:
+            case LevelManager.HERO_WIZARD_FEMALE:
                 SelectHero(HeroSelectionHero6);
                 break;
             default:
