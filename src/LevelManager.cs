@@ -1056,16 +1056,16 @@ public class LevelManager : MonoBehaviour, Hero.HeroListener, GameManager.GameLe
 			buttonAnimationTimer += Time.deltaTime * BUTTON_ANIMATION_SPEED;
 			// The sine rises and then falls, so scale peaks at 1.1. The animation ends once the
 			// sine reaches 0 or below, when the timer passes pi, after about 0.31 seconds.
-			float dtheta = Mathf.Sin(buttonAnimationTimer) / BUTTON_ANIMATION_SCALE;
-			if (dtheta <= 0) {
+			float scale = Mathf.Sin(buttonAnimationTimer) / BUTTON_ANIMATION_SCALE;
+			if (scale <= 0) {
 				endAnimationFlag = true;
-				dtheta = 0;
+				scale = 0;
 			}
-			dtheta = 1f + dtheta;
+			scale = 1f + scale;
 			if (buttonAnimationType == BUTTON_ANIMATION_BACK) {
-				ButtonBack.transform.localScale = new Vector3(dtheta, dtheta, 1f);
+				ButtonBack.transform.localScale = new Vector3(scale, scale, 1f);
 			} else if (buttonAnimationType == BUTTON_ANIMATION_PLAY) {
-				ButtonPlay.transform.localScale = new Vector3(dtheta, dtheta, 1f);
+				ButtonPlay.transform.localScale = new Vector3(scale, scale, 1f);
 			} else {
 
 			}
